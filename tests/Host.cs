@@ -1,11 +1,12 @@
 /*
- * Test helper that does the game's part: loads the repo as a mod folder once, then starts a new
- * game with a map, spawns things and pawns on it and runs ticks.
+ * Test helpers: the example's game part (mod folder, colony, incidents) on a new game's map,
+ * pawns to spawn, the think tree to ask and ticks to run.
  */
-using System;
-using System.IO;
+using System.Linq;
 using RimWorld;
+using TVirus.Example;
 using Verse;
+using Verse.AI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,28 +15,32 @@ namespace TVirus.Tests
 {
     internal static class Host
     {
-        public static readonly ModMetaData Mod = LoadedModManager.LoadMod(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        public static readonly ModMetaData Mod;
+
+        static Host()
+        {
+            Mod = Program.LoadMod();
+        }
 
         public static Map NewMap(int size = 30)
         {
+            // The horde's shared building target is static, so the last game's buildings go.
+            Find.Maps.ForEach(old => old.listerThings.buildings.ToList().ForEach(b => b.Destroy()));
             Find.NewGame(1);
             return new Map(size);
         }
 
-        public static Faction Faction(string defName) => Find.FactionManager.FirstFactionOfDef(DefDatabase<FactionDef>.GetNamed(defName));
-
         public static Pawn SpawnPawn(Map map, string kind, int x, int z, string faction)
         {
-            Pawn pawn = PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), faction == null ? null : Faction(faction));
-            return (Pawn)GenSpawn.Spawn(pawn, new IntVec3(x, z), map);
+            Faction owner = Find.FactionManager.AllFactions.FirstOrDefault(f => f.def.defName == faction);
+            return (Pawn)GenSpawn.Spawn(PawnGenerator.GeneratePawn(DefDatabase<PawnKindDef>.GetNamed(kind), owner), new IntVec3(x, z), map);
         }
 
-        public static Thing Build(Map map, string def, int x, int z)
-        {
-            Thing thing = ThingMaker.MakeThing(DefDatabase<ThingDef>.GetNamed(def));
-            thing.SetFaction(Find.FactionManager.OfPlayer);
-            return GenSpawn.Spawn(thing, new IntVec3(x, z), map);
-        }
+        public static Pawn Zombie(Map map, int x, int z) => SpawnPawn(map, "RE_Zombie_civilian", x, z, "RE_TVirusFaction");
+
+        public static Pawn Colonist(Map map, int x, int z) => SpawnPawn(map, "Colonist", x, z, "PlayerColony");
+
+        public static Job Think(Pawn pawn) => pawn.RaceProps.thinkTreeMain.thinkRoot.TryIssueJob(pawn, out _);
 
         public static void Run(int ticks)
         {
