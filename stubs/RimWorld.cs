@@ -1,7 +1,7 @@
 /*
- * Stand-in of the host game (RimWorld): factions, incidents,
- * threat points, entry cells, pawn generation, doors, the host's DefOf lookups and the wander and
- * fight-enemy job givers, only as far as TVirus and its example and tests call them.
+ * Stand-in of the host game (RimWorld): factions, incidents, threat points, entry cells, pawn
+ * generation, doors, the host's DefOf lookups and the wander and fight-enemy job givers, only as
+ * far as TVirus and its example and tests call them.
  */
 using System.Collections.Generic;
 using System.Linq;

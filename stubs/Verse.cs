@@ -355,7 +355,7 @@ public class Thing
 
     public bool Spawned => Map != null;
 
-    public virtual void TakeDamage(int amount)
+    public void TakeDamage(int amount)
     {
         HitPoints -= amount;
         if (HitPoints <= 0)
