@@ -392,7 +392,7 @@ public class PathFinder
         while (open.Count > 0)
         {
             IntVec3 c = open.Dequeue();
-            if (c == goal || peMode != PathEndMode.OnCell && c.InHorDistOf(goal, 1.5f))
+            if (Reached(c, goal, peMode))
             {
                 var nodes = new List<IntVec3>();
                 for (; c != start; c = from[c])
@@ -413,6 +413,12 @@ public class PathFinder
             }
         }
         return new PawnPath();
+    }
+
+    /// <summary>OnCell ends on the goal; Touch and ClosestTouch end on it or next to it.</summary>
+    public static bool Reached(IntVec3 c, IntVec3 goal, PathEndMode peMode)
+    {
+        return c == goal || peMode != PathEndMode.OnCell && c.InHorDistOf(goal, 1.5f);
     }
 
     public PawnPath FindPathByPawn(Pawn pawn, LocalTargetInfo dest, PathEndMode peMode)
@@ -468,10 +474,6 @@ public class Pawn_PathFollower
         TryPath();
     }
 
-    private bool Arrived => peMode == PathEndMode.OnCell
-        ? pawn.Position == Destination.Cell
-        : pawn.Position.InHorDistOf(Destination.Cell, 1.5f);
-
     private bool TryPath()
     {
         nodes = pawn.Map.pathFinder.FindPathByPawn(pawn, Destination, peMode).nodes;
@@ -487,7 +489,7 @@ public class Pawn_PathFollower
     {
         if (!Moving)
             return;
-        if (Arrived)
+        if (PathFinder.Reached(pawn.Position, Destination.Cell, peMode))
         {
             Moving = false;
             return;
