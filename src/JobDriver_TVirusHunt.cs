@@ -106,7 +106,6 @@ namespace TVirus
 
         private Thing FindBlockingThing()
         {
-            Pawn pawn = this.pawn;
             if (pawn.Map == null)
                 return null;
 
@@ -124,7 +123,7 @@ namespace TVirus
                     return null;
 
                 IntVec3 blockPos;
-                return path.FirstBlockingBuilding(out blockPos, pawn) as Thing;
+                return path.FirstBlockingBuilding(out blockPos, pawn);
             }
         }
 

@@ -51,8 +51,6 @@ namespace TVirus
 
         private Thing FindBlockingThing()
         {
-            Pawn pawn = this.pawn;
-
             IntVec3 dest = job.GetTarget(TargetIndex.A).Cell;
             Map map = pawn.Map;
 
@@ -70,7 +68,7 @@ namespace TVirus
                     return null;
 
                 IntVec3 blockPos;
-                return path.FirstBlockingBuilding(out blockPos, pawn) as Thing;
+                return path.FirstBlockingBuilding(out blockPos, pawn);
             }
         }
     }

@@ -50,7 +50,7 @@ namespace TVirus
         /// Never reports a shooting position, so the base giver gets no ranged spot from this
         /// class.
         /// </summary>
-        protected override bool TryFindShootingPosition(Pawn pawn, out IntVec3 dest, Verse.Verb verbToUse = null)
+        protected override bool TryFindShootingPosition(Pawn pawn, out IntVec3 dest, Verb verbToUse = null)
         {
             dest = IntVec3.Invalid;
             return false;
