@@ -114,11 +114,11 @@ namespace TVirus
             bool manhunter = prey.InMentalState &&
                              prey.MentalStateDef == MentalStateDefOf.Manhunter;
 
-            bool scarole = prey.health?.hediffSet?.HasHediff(HediffDefOf.Scaria) ?? false;
+            bool scaria = prey.health?.hediffSet?.HasHediff(HediffDefOf.Scaria) ?? false;
 
-            bool animalturnedmanhunter = animal && (manhunter || scarole);
+            bool animalTurnedManhunter = animal && (manhunter || scaria);
 
-            if (!humanlike && !animalturnedmanhunter)
+            if (!humanlike && !animalTurnedManhunter)
                 return false;
 
             if (!predator.CanReach(prey, PathEndMode.ClosestTouch, Danger.Deadly))
